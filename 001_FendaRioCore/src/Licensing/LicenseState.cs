@@ -1,0 +1,17 @@
+namespace FendaRio.Core.Licensing;
+
+/// <summary>
+/// Not a flag set; a licence holds exactly one state.
+/// </summary>
+public enum LicenseState
+{
+    Activated,
+
+    EvaluationTrial,
+
+    TrialExpiredWatermarked,
+
+    InvalidTampered,
+
+    MachineMismatch,
+}

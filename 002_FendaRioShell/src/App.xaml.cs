@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace FendaRio.Shell;
+
+public partial class App : Application
+{
+}
