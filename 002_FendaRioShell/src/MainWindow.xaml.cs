@@ -106,7 +106,7 @@ public partial class MainWindow : Window
         bool moduleOk = _licenseEval.IsModuleLicensed(_activeModule);
         TrialTopStrip.Visibility = moduleOk ? Visibility.Collapsed : Visibility.Visible;
 
-        if (_licenseEval.State == LicenseState.Licensed)
+        if (_licenseEval.State == LicenseState.Activated)
         {
             LicenseBadgeText.Text = "✓ LICENCE PERPÉTUELLE ACTIVE";
             LicenseBadgeText.Foreground = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#34D399"));

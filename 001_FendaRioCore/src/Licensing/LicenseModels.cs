@@ -3,8 +3,6 @@ using System.Text.Json.Serialization;
 
 namespace FendaRio.Core.Licensing;
 
-public enum SmileModule { Forms, Aesthetics, Ceph }
-
 public enum LicenseState
 {
     Activated,

@@ -70,8 +70,11 @@ public static class FrenchAmountFormatter
         {
             long t = n / 1000, rem = n % 1000;
             // Mille never takes a plural, and a single thousand is written without "un": 1450
-            // gives "mille quatre cent cinquante".
-            string thousands = t == 1 ? "mille" : NumberToWords(t) + " mille";
+            // gives "mille quatre cent cinquante". Cent and vingt lose their plural before it, so
+            // 200 000 gives "deux cent mille".
+            string multiplier = NumberToWords(t);
+            if (multiplier.EndsWith("cents") || multiplier.EndsWith("vingts")) multiplier = multiplier[..^1];
+            string thousands = t == 1 ? "mille" : multiplier + " mille";
             return rem == 0 ? thousands : thousands + " " + NumberToWords(rem);
         }
 

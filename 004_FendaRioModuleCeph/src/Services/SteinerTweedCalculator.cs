@@ -55,7 +55,7 @@ public static class SteinerTweedCalculator
         double? GoGnSN = DirectedAngle(S, N, Go, GnGoMeRef);
         double? U1SN = LineAngle(U1A, U1T, N, A);
         double? L1MP = LineAngle(L1A, L1T, N, B);
-        double? I_i = DirectedAngle(U1T, U1A, L1A, L1T);
+        double? I_i = DirectedAngle(U1T, U1A, L1T, L1A);
 
         // Scales of 0.2 px/mm or less, including zero and negatives, fall back to 3.5 so the mm
         // division stays finite.

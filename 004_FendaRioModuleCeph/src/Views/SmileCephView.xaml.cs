@@ -363,7 +363,7 @@ namespace FendaRio.Module.Ceph.Views
                 if (payload == null) return;
                 // Setting ScaleBox triggers OnScaleChanged, and the metrics are then recomputed
                 // again once the landmarks are restored.
-                PatientNameBox.Text = payload.PatientFullName; PatientAgeBox.Text = payload.PatientAge; ExamDateBox.Text = payload.ExamDate; ScaleBox.Text = payload.ScalePxPerMm.ToString("0.00", CultureInfo.InvariantCulture); ClinicalNotesBox.Text = payload.ClinicalNotes;
+                PatientNameBox.Text = payload.PatientFullName; PatientAgeBox.Text = payload.PatientAge; PatientSexCombo.SelectedIndex = payload.PatientSex == "M" ? 1 : 0; ExamDateBox.Text = payload.ExamDate; ScaleBox.Text = payload.ScalePxPerMm.ToString("0.00", CultureInfo.InvariantCulture); ClinicalNotesBox.Text = payload.ClinicalNotes;
                 // A file without an image keeps the currently loaded image and its dimensions.
                 if (!string.IsNullOrWhiteSpace(payload.ImageBase64)) LoadImageBytesIntoMemory(Convert.FromBase64String(payload.ImageBase64));
                 _landmarks.Clear(); _landmarks.AddRange(payload.Landmarks);
