@@ -140,6 +140,25 @@ public class FormsTests : IDisposable
         Assert.Equal(Mm(2), top1 - top0, 0.1); // −2 mm from the top edge = 2 mm higher on the page
     }
 
+    [Fact]
+    public void NewPatient_ClearsPatientData_KeepsOrganismAndMode_AndWipesPrintFiles()
+    {
+        var form = Form(OrganismType.Cnops, ClaimPrintMode.PrePrintedOverlay);
+        form.BeneficiaryIsInsured = false;
+        form.BeneficiaryLastName = "BENNANI";
+        var guard = new SessionPrivacyGuard();
+        var printed = guard.CreateEphemeralPdfFile(ClaimFormPdfService.GeneratePdf(form, Profile, new PrinterCalibration(), false), "smileform_cnops");
+
+        form.ResetPatientSession();
+        guard.WipeAllEphemeralFiles();
+
+        Assert.Equal((OrganismType.Cnops, ClaimPrintMode.PrePrintedOverlay), (form.Organism, form.PrintMode));
+        Assert.Equal(("", "", "", true), (form.AssureLastName, form.AssureMatricule, form.BeneficiaryLastName, form.BeneficiaryIsInsured));
+        Assert.Empty(form.Acts);
+        Assert.Equal(0m, form.TotalMad);
+        Assert.False(File.Exists(printed));
+    }
+
     [Theory]
     [InlineData(0, "Zéro dirham")]
     [InlineData(12.50, "Douze dirhams et cinquante centimes")]
