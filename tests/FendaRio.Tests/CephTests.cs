@@ -33,12 +33,12 @@ public class CephTests : IDisposable
 
     /// <summary>S-N horizontal; SNA 82, SNB <paramref name="snb"/>, FH at -10°, mandibular plane at -35°
     /// (FMA 25), lower incisor at 55° (IMPA 90, i/NB 25), upper incisor at 284° (I/NA 22, I/i 131),
-    /// both incisor tips 14 px in front of NA / NB.</summary>
-    private static List<CephLandmark> Face(double snb = 80)
+    /// both incisor tips <paramref name="tip"/> px in front of NA / NB (behind them when negative).</summary>
+    private static List<CephLandmark> Face(double snb = 80, double tip = 14)
     {
         var n = new CephLandmark { Id = "N", X = 600, Y = 200 };
-        var u1t = At("U1T", At("x", n, 262, 230), 352, 14);
-        var l1t = At("L1T", At("x", n, 260, 300), 350, 14);
+        var u1t = At("U1T", At("x", n, 262, 230), 352, tip);
+        var l1t = At("L1T", At("x", n, 260, 300), 350, tip);
         var or = At("Or", n, 250, 120);
         var me = At("Me", n, 265, 480);
         return
@@ -82,15 +82,17 @@ public class CephTests : IDisposable
     }
 
     [Theory]
-    [InlineData(7.0, 2.0)]
-    [InlineData(0.2, 4.0)]
-    public void IncisorToNaDistance_UsesScale_OrFallsBackTo3Point5(double scale, double mm)
+    [InlineData(7.0, 28, 4.0, "Normal", "Normal")]
+    [InlineData(0.2, 14, 4.0, "Normal", "Normal")]
+    [InlineData(3.5, -7, -2.0, "Rétrusion sup.", "Rétrusion inf.")]
+    public void IncisorToNaDistance_UsesScale_OrFallsBackTo3Point5_AndIsNegativeBehindTheLine(double scale, double tip, double mm, string upper, string lower)
     {
-        var r = SteinerTweedCalculator.Compute(Face(), scale);
+        var r = SteinerTweedCalculator.Compute(Face(tip: tip), scale);
 
         Assert.Equal(mm, r.U1NaMm.Value!.Value, 1);
         Assert.Equal(mm, r.L1NbMm.Value!.Value, 1);
         Assert.Equal($"{mm:0.0} mm", r.U1NaMm.ValueDisplay);
+        Assert.Equal((upper, lower), (r.U1NaMm.Status, r.L1NbMm.Status));
     }
 
     [Fact]

@@ -69,7 +69,7 @@ namespace FendaRio.Module.Ceph.Services
                         ?? throw new InvalidOperationException("model.json invalide.");
 
                 // 2. Initialisation de la session CPU haute performance avec threads optimisés
-                var opts = new SessionOptions
+                using var opts = new SessionOptions
                 {
                     IntraOpNumThreads = Math.Clamp(Environment.ProcessorCount / 2, 1, 4),
                     InterOpNumThreads = 1,

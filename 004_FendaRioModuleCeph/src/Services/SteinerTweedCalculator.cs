@@ -144,9 +144,9 @@ public static class SteinerTweedCalculator
         double dx = l2.X - l1.X, dy = l2.Y - l1.Y;
         double len = Math.Sqrt(dx * dx + dy * dy);
         if (len < 1e-6) return null;
-        // Perpendicular distance from the cross product over the line length, always non-negative,
-        // so it does not say on which side of NA/NB the tip lies.
-        double dist = Math.Abs((p.X - l1.X) * dy - (p.Y - l1.Y) * dx) / len / pxPerMm;
+        // Signed perpendicular distance from the cross product over the line length: positive when
+        // the tip lies in front of NA/NB (face looking right), negative behind it.
+        double dist = ((p.X - l1.X) * dy - (p.Y - l1.Y) * dx) / len / pxPerMm;
         return dist;
     }
 

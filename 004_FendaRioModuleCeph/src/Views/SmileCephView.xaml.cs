@@ -63,7 +63,8 @@ namespace FendaRio.Module.Ceph.Views
         {
             var dlg = new OpenFileDialog { Title = "Importer une téléradiographie de profil (en mémoire)", Filter = "Images radiologiques|*.jpg;*.jpeg;*.png;*.bmp;*.tif;*.tiff" };
             if (dlg.ShowDialog() != true) return;
-            LoadImageBytesIntoMemory(File.ReadAllBytes(dlg.FileName));
+            try { LoadImageBytesIntoMemory(File.ReadAllBytes(dlg.FileName)); }
+            catch (Exception ex) { MessageBox.Show("Impossible d'ouvrir cette image : " + ex.Message, "SmileCeph AI", MessageBoxButton.OK, MessageBoxImage.Error); return; }
             // Old landmark coordinates refer to the previous image, so they are discarded.
             _landmarks.Clear();
             RedrawTracingOverlay();
@@ -72,10 +73,11 @@ namespace FendaRio.Module.Ceph.Views
 
         private void LoadImageBytesIntoMemory(byte[] bytes)
         {
-            _currentImageBytes = bytes;
             // OnLoad decodes everything during EndInit so the stream isn't needed later, and
-            // Freeze makes the bitmap usable outside the UI thread.
+            // Freeze makes the bitmap usable outside the UI thread. The bytes become the current
+            // image only once they have decoded.
             var bi = new BitmapImage(); bi.BeginInit(); bi.StreamSource = new MemoryStream(bytes); bi.CacheOption = BitmapCacheOption.OnLoad; bi.EndInit(); bi.Freeze();
+            _currentImageBytes = bytes;
             _imgWidth = bi.PixelWidth; _imgHeight = bi.PixelHeight;
             XrayImage.Source = bi; XrayImage.Visibility = Visibility.Visible; EmptyXrayHint.Visibility = Visibility.Collapsed;
             CoordStatusText.Text = $"Cliché chargé ({_imgWidth} × {_imgHeight} px) — cliquez « ✦ Détection IA »";
@@ -88,11 +90,12 @@ namespace FendaRio.Module.Ceph.Views
             try
             {
                 // Captures the current array so the background task keeps working on the image it
-                // started with, even if a new image is loaded meanwhile.
+                // started with, even if a new image is loaded meanwhile; its result is then dropped.
                 var imgCopy = _currentImageBytes;
                 // Inference runs off the UI thread; 0.25 is passed through to the engine
                 // unchanged.
                 var result = await Task.Run(() => _onnx.DetectFromImageBytes(imgCopy, 0.25));
+                if (!ReferenceEquals(imgCopy, _currentImageBytes)) return;
                 // On failure the previous landmarks are kept untouched.
                 if (!result.Success) { MessageBox.Show(result.Message, "SmileCeph AI", MessageBoxButton.OK, MessageBoxImage.Warning); return; }
                 _landmarks.Clear(); _landmarks.AddRange(result.Landmarks);
