@@ -25,7 +25,7 @@ public static class FrenchAmountFormatter
         // from indexing an empty string.
         if (amount <= 0) return "Zéro dirham";
         long dirham = (long)Math.Floor(amount);
-        // Centimes come from the fractional part, so 12.345 gives 35 centimes by banker's
+        // Centimes come from the fractional part, so 12.345 gives 34 centimes by banker's
         // rounding; 12.999 rounds to 100 centimes, carried into the dirhams as 13.
         int centimes = (int)Math.Round((amount - dirham) * 100);
         if (centimes == 100) { dirham++; centimes = 0; }
