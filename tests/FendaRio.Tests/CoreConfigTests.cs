@@ -66,7 +66,7 @@ public class CoreConfigTests : IDisposable
     [Fact]
     public void ShippedEdition_IsTheFullPack()
     {
-        var shipped = Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "..", "002_FendaRioShell");
+        var shipped = Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "..", "FendaRio.Shell");
         var pack = EditionManifest.LoadFromAppDirectory(shipped);
         Assert.Equal("SmilePack Outils", pack.AppTitle);
         Assert.All(Enum.GetValues<SmileModule>(), m => Assert.True(pack.ShowsModuleTab(m)));
