@@ -40,7 +40,7 @@ public static class SteinerTweedCalculator
         // ---------------- MESURES ANGULAIRES ----------------
         double? SNA = Angle3(S, N, A);
         double? SNB = Angle3(S, N, B);
-        double? ANB = (SNA.HasValue && SNB.HasValue) ? SNA.Value - SNB.Value : (double?)null;
+        double? ANB = (SNA.HasValue && SNB.HasValue) ? SNA.Value - SNB.Value : null;
 
         // Both results are unsigned (0–180°) because Acos drops orientation, so swapping one
         // vector's ends gives 180 minus the angle.
@@ -53,8 +53,8 @@ public static class SteinerTweedCalculator
             : LineAngle(L1A, L1T, Po, Or);
 
         double? GoGnSN = DirectedAngle(S, N, Go, GnGoMeRef);
-        double? U1SN = LineAngle(U1A, U1T, N, A);
-        double? L1MP = LineAngle(L1A, L1T, N, B);
+        double? U1NAAngle = LineAngle(U1A, U1T, N, A);
+        double? L1NBAngle = LineAngle(L1A, L1T, N, B);
         double? I_i = DirectedAngle(U1T, U1A, L1T, L1A);
 
         // Scales of 0.2 px/mm or less, including zero and negatives, fall back to 3.5 so the mm
@@ -75,14 +75,14 @@ public static class SteinerTweedCalculator
         var mFMA = Eval("FMA", "Angle Francfort / Plan mandibulaire (Tweed)", FMA, 25, 3, "°", "Hypodivergent", "Hyperdivergent", "Normodivergent");
         var mIMPA = Eval("IMPA", "Axe incisive inf. / Plan mandibulaire (Tweed)", IMPA, 90, 5, "°", "Linguoversion inf.", "Vestibuloversion inf.");
         var mFMIA = Eval("FMIA", "Axe incisive inf. / Plan de Francfort (Tweed)", FMIA, 65, 5, "°", "Protrusion incisive inf.", "Rétrusion incisive inf.");
-        var mGonion = Eval("GoGn-SN", "Divergence faciale (Steiner)", GoGnSN, 32, 5, "°", "Brachyfacial", "Dolichofacial", "Normodivergent");
-        var mU1SN = Eval("I / NA (°)", "Inclinaison incisive supérieure", U1SN, 22, 4, "°", "Rétroclinaison sup.", "Proclinaison sup.");
-        var mL1MP = Eval("i / NB (°)", "Inclinaison incisive inférieure", L1MP, 25, 4, "°", "Rétroclinaison inf.", "Proclinaison inf.");
+        var mGoGnSN = Eval("GoGn-SN", "Divergence faciale (Steiner)", GoGnSN, 32, 5, "°", "Brachyfacial", "Dolichofacial", "Normodivergent");
+        var mU1NAAngle = Eval("I / NA (°)", "Inclinaison incisive supérieure", U1NAAngle, 22, 4, "°", "Rétroclinaison sup.", "Proclinaison sup.");
+        var mL1NBAngle = Eval("i / NB (°)", "Inclinaison incisive inférieure", L1NBAngle, 25, 4, "°", "Rétroclinaison inf.", "Proclinaison inf.");
         var mInterIncisal = Eval("I / i", "Angle inter-incisif", I_i, 131, 6, "°", "Biprotrusion dentaire", "Birétrusion dentaire");
         var mU1NA = Eval("I - NA (mm)", "Distance linéaire incisive sup. / NA", U1_NA, 4, 2, " mm", "Rétrusion sup.", "Protrusion sup.");
         var mL1NB = Eval("i - NB (mm)", "Distance linéaire incisive inf. / NB", L1_NB, 4, 2, " mm", "Rétrusion inf.", "Protrusion inf.");
 
-        string patternLabel = mFMA.ValOrFallback();
+        string patternLabel = mFMA.Status;
         // The summary only needs ANB, so FMA and the inter-incisal angle show "—" when missing.
         string verdict = mANB.Value is null
             ? "Importez une téléradiographie et lancez la détection IA (ou placez S, N, A, B, Po, Or, Go, Me) pour générer la synthèse."
@@ -92,14 +92,12 @@ public static class SteinerTweedCalculator
             classSkeletal,
             patternLabel,
             mSNA, mSNB, mANB,
-            mFMA, mIMPA, mFMIA, mGonion,
-            mU1SN, mL1MP, mInterIncisal, mU1NA, mL1NB,
+            mFMA, mIMPA, mFMIA, mGoGnSN,
+            mU1NAAngle, mL1NBAngle, mInterIncisal, mU1NA, mL1NB,
             verdict);
     }
 
     // ---------------------------- Helpers ----------------------------
-
-    private static string ValOrFallback(this CephMetric m) => m.Status;
 
     /// <summary>Angle (degrés) formé par le sommet <paramref name="vertex"/> entre les semi-droites vertex→p1 et vertex→p2.</summary>
     private static double? Angle3(CephLandmark? p1, CephLandmark? vertex, CephLandmark? p2)
@@ -146,8 +144,7 @@ public static class SteinerTweedCalculator
         if (len < 1e-6) return null;
         // Signed perpendicular distance from the cross product over the line length: positive when
         // the tip lies in front of NA/NB (face looking right), negative behind it.
-        double dist = ((p.X - l1.X) * dy - (p.Y - l1.Y) * dx) / len / pxPerMm;
-        return dist;
+        return ((p.X - l1.X) * dy - (p.Y - l1.Y) * dx) / len / pxPerMm;
     }
 
     private static CephMetric Eval(string code, string label, double? val, double mean, double sd, string unit,
