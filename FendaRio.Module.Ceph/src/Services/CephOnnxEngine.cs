@@ -111,9 +111,9 @@ namespace FendaRio.Module.Ceph.Services
             // Non-positive or missing values in model.json fall back to 512, 4 and the ImageNet
             // mean and std; mean and std are used only when they have exactly three entries.
             int size = _meta!.InputSize > 0 ? _meta.InputSize : 512;
-            int stride = _meta!.Stride > 0 ? _meta.Stride : 4;
-            float[] mean = _meta!.Mean is { Length: 3 } m ? _meta.Mean : new[] { 0.485f, 0.456f, 0.406f };
-            float[] std = _meta!.Std is { Length: 3 } s ? _meta.Std : new[] { 0.229f, 0.224f, 0.225f };
+            int stride = _meta.Stride > 0 ? _meta.Stride : 4;
+            float[] mean = _meta.Mean is { Length: 3 } m ? m : new[] { 0.485f, 0.456f, 0.406f };
+            float[] std = _meta.Std is { Length: 3 } s ? s : new[] { 0.229f, 0.224f, 0.225f };
 
             // ════════════════════════════════════════════════════════════════════
             // ÉTAPE 1 : Prétraitement (Resize + Padding + CLAHE)
@@ -168,11 +168,11 @@ namespace FendaRio.Module.Ceph.Services
             // ÉTAPE 2 : Inférence ONNX Runtime (CPU)
             // ════════════════════════════════════════════════════════════════════
             string inputName = _session!.InputMetadata.Keys.First();
-            using var results = _session!.Run(new[] { NamedOnnxValue.CreateFromTensor(inputName, inputTensor) });
+            using var results = _session.Run(new[] { NamedOnnxValue.CreateFromTensor(inputName, inputTensor) });
             var heat = results.First().AsTensor<float>();
 
             int K = heat.Dimensions[1];
-            int G = heat.Dimensions[2];
+            int Gy = heat.Dimensions[2];
             int Gx = heat.Dimensions[3];
 
             // Facteur d'échelle sur l'image de base (avant padding)
@@ -184,17 +184,17 @@ namespace FendaRio.Module.Ceph.Services
             // ════════════════════════════════════════════════════════════════════
             List<CephLandmark> landmarks = new List<CephLandmark>();
             List<double> confidences = new List<double>();
-            string[] landmarkNames = _meta!.Landmarks ?? Array.Empty<string>();
+            string[] landmarkNames = _meta.Landmarks ?? Array.Empty<string>();
 
             // Parcourir les canaux de repères détectés par le modèle
             for (int ki = 0; ki < Math.Min(K, landmarkNames.Length); ki++)
             {
                 // Recherche du pixel de score maximal dans la heatmap
-                float[] flatMap = new float[G * Gx];
+                float[] flatMap = new float[Gy * Gx];
                 float maxVal = float.NegativeInfinity;
                 int maxIdx = 0;
 
-                for (int gy = 0; gy < G; gy++)
+                for (int gy = 0; gy < Gy; gy++)
                 {
                     int rowBase = gy * Gx;
                     for (int gx = 0; gx < Gx; gx++)
@@ -226,7 +226,7 @@ namespace FendaRio.Module.Ceph.Services
                 // their integer coordinate.
                 if (cx >= 1 && cx < Gx - 1)
                     fx += LogParabolaOffset(flatMap[cy * Gx + cx - 1], flatMap[cy * Gx + cx], flatMap[cy * Gx + cx + 1]);
-                if (cy >= 1 && cy < G - 1)
+                if (cy >= 1 && cy < Gy - 1)
                     fy += LogParabolaOffset(flatMap[(cy - 1) * Gx + cx], flatMap[cy * Gx + cx], flatMap[(cy + 1) * Gx + cx]);
 
                 // Retrouver les coordonnées absolues sur l'image source (X, Y)
@@ -242,13 +242,9 @@ namespace FendaRio.Module.Ceph.Services
                 double xN = (xBase / baseScaleX) - 0.5;
                 double yN = (yBase / baseScaleY) - 0.5;
 
-                // Coordonnées brutes sur l'image 0..(Width-1) et 0..(Height-1)
-                double xPix = xN;
-                double yPix = yN;
-
-                // Clamp et arrondi
-                xPix = Math.Round(Math.Clamp(xPix, 0, width - 1), 2);
-                yPix = Math.Round(Math.Clamp(yPix, 0, height - 1), 2);
+                // Clamp et arrondi sur l'image 0..(Width-1) et 0..(Height-1)
+                double xPix = Math.Round(Math.Clamp(xN, 0, width - 1), 2);
+                double yPix = Math.Round(Math.Clamp(yN, 0, height - 1), 2);
 
                 // Détermination Confiance
                 double conf = Math.Round(Math.Clamp(maxVal, 0, 1), 3);
