@@ -14,7 +14,7 @@ using System.Windows.Media;
 
 namespace FendaRio.Module.Forms.Views;
 
-/// <summary>SmileForm evolution: multi-organismes, multi-modes, calibrage, InMemory session.</summary>
+/// <summary>SmileForm : multi-organismes, multi-modes, calibrage, session en mémoire.</summary>
 public partial class SmileFormView : UserControl
 {
     private readonly Func<ClinicProfile> _profileProvider;
